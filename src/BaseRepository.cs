@@ -84,8 +84,6 @@ namespace Repository.SqlServer
         /// </summary>
         protected async Task<IEnumerable<ResultadoDto>> ConsultasDapper(int pOpciones, bool pActivo, string pBusqueda, string pProcedimientoAlmacenado, int pTimeOut = 120)
         {
-            // The command built here is never executed, so pTimeOut does not reach the Dapper
-            // query, which runs with Dapper's default timeout.
             using var command = CreateCommand(pProcedimientoAlmacenado, pTimeOut);//Create command con Dapper no es necesario 
 
             try
@@ -95,7 +93,7 @@ namespace Repository.SqlServer
                 lParametros.Add("@pOpciones", pOpciones);
                 lParametros.Add("@pActivo", pActivo);
                 //Sp
-                return await _Context.QueryAsync<ResultadoDto>(pProcedimientoAlmacenado, lParametros, commandType: CommandType.StoredProcedure).ConfigureAwait(true);
+                return await _Context.QueryAsync<ResultadoDto>(pProcedimientoAlmacenado, lParametros, commandTimeout: pTimeOut, commandType: CommandType.StoredProcedure).ConfigureAwait(true);
             }
             catch (Exception ex)
             {
@@ -105,7 +103,7 @@ namespace Repository.SqlServer
 
         /// <summary>
         /// Same parameters as ConsultasDapper, but it reads columns by position through
-        /// MapToResultadoDto and applies pTimeOut.
+        /// MapToResultadoDto.
         /// </summary>
         protected async Task<IEnumerable<ResultadoDto>> Consultas(int pOpciones, bool pActivo, string pBusqueda, string pProcedimientoAlmacenado, int pTimeOut = 120)
         {
