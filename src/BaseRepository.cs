@@ -56,7 +56,7 @@ namespace Repository.SqlServer
                 command.Parameters.AddWithValue("@pEntidad", pJson);
                 command.Parameters.AddWithValue("@pOpciones", pOpciones);
 
-                var paisList = new List<ResultadoDto>();
+                var lResultados = new List<ResultadoDto>();
 
                 try
                 {
@@ -64,10 +64,10 @@ namespace Repository.SqlServer
                     {
                         while (await reader.ReadAsync())
                         {
-                            paisList.Add(MapToResultadoDto(reader));
+                            lResultados.Add(MapToResultadoDto(reader));
                         }
                     }
-                    return paisList;
+                    return lResultados;
                 }
                 catch (Exception ex)
                 {
@@ -113,7 +113,7 @@ namespace Repository.SqlServer
                 command.Parameters.AddWithValue("@pOpciones", pOpciones);
                 command.Parameters.AddWithValue("@pActivo", pActivo);
 
-                var paisList = new List<ResultadoDto>();
+                var lResultados = new List<ResultadoDto>();
 
                 try
                 {
@@ -121,10 +121,10 @@ namespace Repository.SqlServer
                     {
                         while (await reader.ReadAsync())
                         {
-                            paisList.Add(MapToResultadoDto(reader));
+                            lResultados.Add(MapToResultadoDto(reader));
                         }
                     }
-                    return paisList;
+                    return lResultados;
                 }
                 catch (Exception ex)
                 {
